@@ -55,7 +55,7 @@ internal sealed class ModalInputBridge : IDisposable
         var updateCursor = RequireVoid(cursorType, "Update");
         var updateEventSystem = RequireVoid(eventSystemType, "Update");
         // Patching starts only after every lookup has succeeded. If a Patch call throws,
-        // UnpatchSelf removes the patches already applied.
+        // UnpatchAll with the bridge's own id removes the patches already applied.
         try
         {
         // The postfix re-applies the window flags after the game recomputes them.
@@ -69,7 +69,7 @@ internal sealed class ModalInputBridge : IDisposable
         }
         catch
         {
-            _harmony.UnpatchSelf();
+            _harmony.UnpatchAll(_harmony.Id);
             throw;
         }
     }
@@ -297,7 +297,7 @@ internal sealed class ModalInputBridge : IDisposable
     {
         Release();
         if (_active == this) _active = null;
-        _harmony.UnpatchSelf();
+        _harmony.UnpatchAll(_harmony.Id);
     }
 
     /// <summary>
