@@ -151,14 +151,17 @@ namespace UnityEngine
             fontSize = other.fontSize;
             alignment = other.alignment;
             clipping = other.clipping;
-            padding = new RectOffset(other.padding.left, other.padding.right, other.padding.top, other.padding.bottom);
-            border = new RectOffset(other.border.left, other.border.right, other.border.top, other.border.bottom);
-            margin = new RectOffset(other.margin.left, other.margin.right, other.margin.top, other.margin.bottom);
-            normal = new GUIStyleState { background = other.normal.background, textColor = other.normal.textColor };
-            hover = new GUIStyleState { background = other.hover.background, textColor = other.hover.textColor };
-            active = new GUIStyleState { background = other.active.background, textColor = other.active.textColor };
-            focused = new GUIStyleState { background = other.focused.background, textColor = other.focused.textColor };
+            padding = Copy(other.padding);
+            border = Copy(other.border);
+            margin = Copy(other.margin);
+            normal = Copy(other.normal);
+            hover = Copy(other.hover);
+            active = Copy(other.active);
+            focused = Copy(other.focused);
         }
+
+        private static RectOffset Copy(RectOffset o) => new(o.left, o.right, o.top, o.bottom);
+        private static GUIStyleState Copy(GUIStyleState s) => new() { background = s.background, textColor = s.textColor };
 
         public static GUIStyle none { get; } = new();
         public int fontSize { get; set; }
