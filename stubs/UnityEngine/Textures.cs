@@ -28,7 +28,7 @@ namespace UnityEngine
         {
             this.width = width;
             this.height = height;
-            _pixels = new Color[width * height];
+            _pixels = _readable ? new Color[width * height] : Array.Empty<Color>();
         }
 
         public void SetPixels(Color[] colors)
@@ -60,8 +60,8 @@ namespace UnityEngine
         public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable)
         {
             if (data == null || data.Length < 24 || !data.AsSpan(0, 8).SequenceEqual(PngSignature)) return false;
-            tex.Resize(ReadInt(data, 16), ReadInt(data, 20));
             if (markNonReadable) tex.Apply(false, true);
+            tex.Resize(ReadInt(data, 16), ReadInt(data, 20));
             return true;
         }
 
