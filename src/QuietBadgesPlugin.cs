@@ -148,8 +148,9 @@ public sealed class QuietBadgesPlugin : BaseUnityPlugin
         DisplayPatch.Policy = _draft.Snapshot();
         _mode.Value = DisplayPatch.Policy.Mode;
         _hidden.Value = _draft.SelectionCsv;
-        if (_api != null && _api.CanRefresh() && _api.LocalData() is { } local) _api.Refresh(local);
+        // Set before the rebuild, so a failure that the rebuild reports is not overwritten.
         _status = "Changes applied.";
+        if (_api != null && _api.CanRefresh() && _api.LocalData() is { } local) _api.Refresh(local);
     }
 
     private void SaveKey()
