@@ -59,12 +59,12 @@ internal sealed class ModalInputBridge : IDisposable
         try
         {
         // The postfix re-applies the window flags after the game recomputes them.
-        _harmony.Patch(_updateWindows, postfix: Hook(nameof(WindowPostfix), 0));
-        // Priority 800 runs these prefixes ahead of other prefixes, so they can skip the original
+        _harmony.Patch(_updateWindows, postfix: Hook(nameof(WindowPostfix), Priority.Last));
+        // Priority.First runs these prefixes ahead of other prefixes, so they can skip the original
         // method.
-        _harmony.Patch(updatePaused, prefix: Hook(nameof(PausePrefix), 800));
-        _harmony.Patch(updateCursor, prefix: Hook(nameof(CursorPrefix), 800));
-        _harmony.Patch(updateEventSystem, prefix: Hook(nameof(EventPrefix), 800));
+        _harmony.Patch(updatePaused, prefix: Hook(nameof(PausePrefix), Priority.First));
+        _harmony.Patch(updateCursor, prefix: Hook(nameof(CursorPrefix), Priority.First));
+        _harmony.Patch(updateEventSystem, prefix: Hook(nameof(EventPrefix), Priority.First));
             _active = this;
         }
         catch
