@@ -25,11 +25,11 @@ namespace QuietBadges
             using Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("QuietBadges.MenuFont.png") ?? throw new InvalidOperationException("The menu font is missing.");
             // LoadImage needs the whole image as a byte array, so the resource stream is copied
             // into memory first.
-            using var pooled = new MemoryStream();
-            stream.CopyTo(pooled);
+            using var buffer = new MemoryStream();
+            stream.CopyTo(buffer);
             // The 2x2 size is only a placeholder; LoadImage replaces it with the image's own size.
             _texture = new Texture2D(2, 2, TextureFormat.RGBA32, false) { name = "QuietBadges UI font", filterMode = FilterMode.Bilinear, wrapMode = TextureWrapMode.Clamp };
-            if (!ImageConversion.LoadImage(_texture, pooled.ToArray(), true)) throw new InvalidOperationException("The menu font could not be loaded.");
+            if (!ImageConversion.LoadImage(_texture, buffer.ToArray(), true)) throw new InvalidOperationException("The menu font could not be loaded.");
         }
 
         public static float Width(string text, float size)

@@ -42,12 +42,12 @@ namespace QuietBadges
         internal static bool LockedForSash(object badge, object data)
         {
             GameBindings api = Api ?? throw new InvalidOperationException("Badge bindings are unavailable.");
-            bool earned = api.IsLocked(badge);
+            bool locked = api.IsLocked(badge);
             // The game's locked result passes through unchanged once Faulted is set or when the
             // mode is Off.
-            if (earned || Faulted || Policy.Mode == VisibilityMode.Off) return earned;
-            try { return Policy.LockedForDisplay(earned, GameBindings.BadgeId(badge), api.IsLocalData(data)); }
-            catch (Exception ex) { Faulted = true; ReportFailure?.Invoke("Hiding stopped: " + ex.GetBaseException().Message); return earned; }
+            if (locked || Faulted || Policy.Mode == VisibilityMode.Off) return locked;
+            try { return Policy.LockedForDisplay(locked, GameBindings.BadgeId(badge), api.IsLocalData(data)); }
+            catch (Exception ex) { Faulted = true; ReportFailure?.Invoke("Hiding stopped: " + ex.GetBaseException().Message); return locked; }
         }
     }
 }

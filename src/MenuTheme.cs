@@ -100,8 +100,8 @@ internal sealed class MenuTheme : IDisposable
         }
         // The radius is clamped to half the shorter side so opposite corners never overlap, e.g. a
         // 40×16 rect with radius 10 uses 8.
-        float radius_ = Mathf.Max(0f, Mathf.Min(radius, Mathf.Min(r.width, r.height) / 2f));
-        GUI.DrawTexture(r, Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0f, color, 0f, radius_);
+        float cornerRadius = Mathf.Max(0f, Mathf.Min(radius, Mathf.Min(r.width, r.height) / 2f));
+        GUI.DrawTexture(r, Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0f, color, 0f, cornerRadius);
     }
     public bool Button(Rect rect, string text, Color color, bool enabled = true, float size = 26f, bool active = false)
     {

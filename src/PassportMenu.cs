@@ -255,27 +255,27 @@ internal sealed class PassportMenu : IDisposable
             // The id is kept so Closed can release the hot control.
             int control = GUIUtility.GetControlID("QuietBadges.Scroll".GetHashCode(), FocusType.Passive);
             _scrollControl = control;
-            var sevent = Event.current;
-            if (!blocked && sevent.type == EventType.MouseDown && sevent.button == 0 && rail.Contains(sevent.mousePosition))
+            var current = Event.current;
+            if (!blocked && current.type == EventType.MouseDown && current.button == 0 && rail.Contains(current.mousePosition))
             {
                 GUIUtility.hotControl = control;
                 // Grabbing the thumb keeps the grip point under the pointer. Clicking the bare
                 // rail centres the thumb on the pointer.
-                _scrollGrab = thumb.Contains(sevent.mousePosition) ? sevent.mousePosition.y - thumb.y : thumbHeight / 2;
-                _scroll.y = Mathf.Clamp01((sevent.mousePosition.y - rail.y - _scrollGrab) / (rail.height - thumbHeight)) * (content - listArea.height);
-                sevent.Use();
+                _scrollGrab = thumb.Contains(current.mousePosition) ? current.mousePosition.y - thumb.y : thumbHeight / 2;
+                _scroll.y = Mathf.Clamp01((current.mousePosition.y - rail.y - _scrollGrab) / (rail.height - thumbHeight)) * (content - listArea.height);
+                current.Use();
             }
             if (!blocked && GUIUtility.hotControl == control)
             {
-                if (sevent.type == EventType.MouseDrag)
+                if (current.type == EventType.MouseDrag)
                 {
-                    _scroll.y = Mathf.Clamp01((sevent.mousePosition.y - rail.y - _scrollGrab) / (rail.height - thumbHeight)) * (content - listArea.height);
-                    sevent.Use();
+                    _scroll.y = Mathf.Clamp01((current.mousePosition.y - rail.y - _scrollGrab) / (rail.height - thumbHeight)) * (content - listArea.height);
+                    current.Use();
                 }
-                if (sevent.type == EventType.MouseUp)
+                if (current.type == EventType.MouseUp)
                 {
                     GUIUtility.hotControl = 0;
-                    sevent.Use();
+                    current.Use();
                 }
             }
         }
