@@ -74,7 +74,7 @@ internal sealed class GameBindings
         if (b.BadgeHook.OwnerField != null)
         {
             Type achievements = RequireType("AchievementManager");
-            MethodInfo statsReady = AccessTools.PropertyGetter(achievements, "GotStats")!;
+            MethodInfo? statsReady = AccessTools.PropertyGetter(achievements, "GotStats");
             if (statsReady == null || !statsReady.IsStatic || statsReady.ReturnType != typeof(bool) || statsReady.GetParameters().Length != 0)
                 throw new NotSupportedException("AchievementManager.GotStats has changed; hiding is disabled.");
             // The checks above ensure a static, parameterless bool getter, which CreateDelegate to

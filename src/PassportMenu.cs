@@ -77,7 +77,6 @@ internal sealed class PassportMenu : IDisposable
             _resetFocus = false;
         }
 
-        var theme = _theme;
         var oldMatrix = GUI.matrix;
         var oldColor = GUI.color;
         var oldEnabled = GUI.enabled;
@@ -99,7 +98,7 @@ internal sealed class PassportMenu : IDisposable
         GUI.matrix = Matrix4x4.TRS(new Vector3(left, top, 0), Quaternion.identity, new Vector3(scale, scale, 1));
         // The finally block restores the GUI state even if drawing throws, so other mods' GUI is
         // not left scaled or disabled.
-        try { return DrawPage(theme, catalog, draft, applied, available, status, keyLabel); }
+        try { return DrawPage(_theme, catalog, draft, applied, available, status, keyLabel); }
         finally
         {
             GUI.matrix = oldMatrix;
